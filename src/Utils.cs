@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Web;
+
+namespace NavPC
+{
+  public class Utils
+  {
+    [DllImport("gpsdll.dll")]
+    public static extern int StartGPS(string pszComPort);
+
+    [DllImport("gpsdll.dll")]
+    public static extern int StopGPS();
+
+    public delegate void GetSerialPortsCallbackDelegate(SerialPortInfo oSerialPortInfo);
+
+	[DllImport("gpsdll.dll")]
+	public static extern int GetSerialPorts(GetSerialPortsCallbackDelegate oGetSerialPortsCallback);
+	
+    /// <summary>
+    /// Field order and SizeConst values must match the native structure, since it is copied by
+    /// layout; reordering or resizing shifts every later field.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)] 
+    public struct SerialPortInfo
+    {
+      [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string strDevPath;
+      /// <summary>
+      /// ByValTStr counts the terminating null in SizeConst, so this holds a port name of at most
+      /// four characters.
+      /// </summary>
+      [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 5  )] public string strPortName;
+      [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64 )] public string strFriendlyName;
+      [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64 )] public string strPortDesc;
+      public bool bUsbDevice;
+    }
+
+    /// <summary>
+    /// Field order must match the native position structure returned by value from
+    /// GetLastKnownGPSPosition.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)] 
+    public struct GPSPosition
+    { 
+      public double dLatitude;
+      public double dLongitude;
+      public double dBearing;
+      public double dSpeed;
+      public ushort wFixYear;
+      public ushort wFixMonth;
+      public ushort wFixDay;
+      public ushort wFixHour;
+      public ushort wFixMinute;
+      public ushort wFixSecond;
+      public ushort nSatellites;
+      public double dAntennaAltitude;
+      public ushort wQualityIndicator;
+    }
+    
+    [DllImport("gpsdll.dll")]
+    public static extern GPSPosition GetLastKnownGPSPosition();
+    
+    public static GPSPosition GetRandomGPSPosition(GPSPosition oPos)
+    {
+      Random oRandom = new Random();
+
+      // The difference of two values in [0,1) lies in (-1,1) and clusters near zero, so latitude
+      // moves by less than 0.0005 degrees, e.g. (0.8 - 0.3) * 0.0005 = 0.00025.
+      oPos.dLatitude         = oPos.dLatitude         + (oRandom.NextDouble() - oRandom.NextDouble()) * 0.0005;
+      oPos.dLongitude        = oPos.dLongitude        + (oRandom.NextDouble() - oRandom.NextDouble()) * 0.0005;
+      oPos.dAntennaAltitude  = oPos.dAntennaAltitude  + (oRandom.NextDouble() - oRandom.NextDouble()) * 0.5;
+     
+      return oPos;
+    }
+
+    public static bool PositionsEqual(GPSPosition oPos1, GPSPosition oPos2)
+    {
+      // Only coordinates, altitude, bearing and speed are compared, exactly; fix time and
+      // satellite count are ignored.
+      return (oPos1.dLatitude        == oPos2.dLatitude        &&
+              oPos1.dLongitude       == oPos2.dLongitude       &&
+              oPos1.dAntennaAltitude == oPos2.dAntennaAltitude &&
+              oPos1.dBearing         == oPos2.dBearing         &&
+              oPos1.dSpeed           == oPos2.dSpeed);
+    }
+
+    public static bool PositionValid(GPSPosition oPos)
+    {
+      // A zero in either coordinate counts as no fix, so a real position on the equator or prime
+      // meridian is also rejected.
+      return (oPos.dLatitude != 0 && oPos.dLongitude != 0);
+    }
+
+    public static void UploadGPSData(string strUploadURL, GPSPosition oGPSPosition, string strComment)
+    {
+      string strResults = null;
+
+      try
+      {
+        string strURL = string.Format("{0}?LAT={1}&LONG={2}&ALT={3}&BEARING={4}&SPEED={5}&COMMENT={6}",
+                          strUploadURL,
+                          oGPSPosition.dLatitude,
+                          oGPSPosition.dLongitude,
+                          oGPSPosition.dAntennaAltitude,
+                          oGPSPosition.dBearing,
+                          oGPSPosition.dSpeed,
+                          HttpUtility.UrlEncode(strComment));                                          
+          
+        WebClient  w 				= new WebClient();
+        Stream     s 				= w.OpenRead(strURL);
+        StreamReader  sr            = new StreamReader(s);
+        strResults = sr.ReadToEnd();
+      }
+      catch (Exception e)
+      {
+        throw e;
+      }
+    }
+
+    private static void DoRegistry(bool bSave)
+    {
+      string strKEY_ADDIN              = @"\Software\Microsoft\MapPoint\AddIns\NavPC.Connect";
+
+      // CreateSubKey opens the key if it exists and creates it otherwise.
+      RegistryKey rKey                 = Registry.CurrentUser.CreateSubKey(strKEY_ADDIN);
+      
+      if (bSave)
+      {
+      }
+    }
+
+    public static void LoadRegistry()
+    {
+      DoRegistry(false);
+    }
+
+    public static void SaveRegistry()
+    {
+      DoRegistry(true);
+    }
+  }
+}
