@@ -160,23 +160,25 @@ namespace NavPC
 
 		private void LoadRegistry()
 		{
-			m_intUpdateGPS = 1;
+			Utils.LoadRegistry();
 
-			m_strGPSComPort = "COM3";
-		
-			m_boolEnableCenter = true;
-		
-			m_boolEnableTrace = true;
-		
-			m_intUploadData = 10;
-			
-			m_strUploadURL = "http://www.navhost.example/pv/where/data.asp";
+			m_intUpdateGPS = Utils.m_intUpdateGPS;
 
-			m_dSavedLatitude = 47.63985;
+			m_strGPSComPort = Utils.m_strGPSComPort;
+		
+			m_boolEnableCenter = Utils.m_boolEnableCenter;
+		
+			m_boolEnableTrace = Utils.m_boolEnableTrace;
+		
+			m_intUploadData = Utils.m_intUploadData;
 			
-			m_dSavedLongitude = -122.13028;
+			m_strUploadURL = Utils.m_strUploadURL;
+
+			m_dSavedLatitude = Utils.m_dSavedLatitude;
 			
-			m_dSavedAltitude = 32d;
+			m_dSavedLongitude = Utils.m_dSavedLongitude;
+			
+			m_dSavedAltitude = Utils.m_dSavedAltitude;
 		}
 
 		private void ThreadMain()
@@ -195,6 +197,8 @@ namespace NavPC
 			oGPSCurrentPosition.dLatitude = m_dSavedLatitude;
 			oGPSCurrentPosition.dLongitude = m_dSavedLongitude;
 			oGPSCurrentPosition.dAntennaAltitude = m_dSavedAltitude;
+			Utils.GPSPosition oGPSValidPosition = oGPSCurrentPosition;
+			long ticksUpload = 0;
 			
 			try
 			{
@@ -227,6 +231,23 @@ namespace NavPC
 						{
 							UpdateMap(oGPSCurrentPosition);
 						}
+						if(Utils.PositionValid(oGPSCurrentPosition))
+						{
+							oGPSValidPosition = oGPSCurrentPosition;
+							if(m_intUploadData>0 && ticksStart-ticksUpload>=m_intUploadData*TimeSpan.TicksPerSecond)
+							{
+								ticksUpload = ticksStart;
+								try
+								{
+									Utils.UploadGPSData(m_strUploadURL, oGPSCurrentPosition, "NavPC");
+								}
+								// A failed upload must not end the thread, and with it the host.
+								catch (Exception e) when (!(e is ThreadInterruptedException))
+								{
+									System.Diagnostics.Trace.WriteLine("Upload failed: " + e.Message);
+								}
+							}
+						}
 					}
 
 					// Settings are reloaded every pass so that changes are picked up without
@@ -255,6 +276,11 @@ namespace NavPC
 			}
 			// The GPS is stopped whichever way the loop ends, including by interrupt.
 			Utils.StopGPS();
+			// The next start begins from the last valid fix.
+			Utils.m_dSavedLatitude = oGPSValidPosition.dLatitude;
+			Utils.m_dSavedLongitude = oGPSValidPosition.dLongitude;
+			Utils.m_dSavedAltitude = oGPSValidPosition.dAntennaAltitude;
+			Utils.SaveRegistry();
 		}
 
 		private void UpdateMap(Utils.GPSPosition oGPSPosition)
@@ -269,7 +295,7 @@ namespace NavPC
 			oMap = m_oApplication.ActiveMap;
 			if(oMap!=null)
 			{
-				oPreviousLocation = oCurrentLocation;
+				oPreviousLocation = m_bFirstLoop ? null : m_oGPSIcon.Location;
 				oCurrentLocation = oMap.GetLocation(oGPSPosition.dLatitude, oGPSPosition.dLongitude, oMap.Altitude);
 				if(oCurrentLocation!=null)
 				{
@@ -289,6 +315,10 @@ namespace NavPC
 					{
 						bEdited = oMap.Saved;
 						m_oGPSIcon.Location = oCurrentLocation;
+						if(m_boolEnableTrace)
+						{
+							oPathShape = oMap.Shapes.AddLine(oPreviousLocation, oCurrentLocation);
+						}
 						oMap.Saved = bEdited;
 					}
 					if(m_boolEnableCenter)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Microsoft.Win32;
 using System.Net;
@@ -9,6 +10,20 @@ namespace NavPC
 {
   public class Utils
   {
+    /// <summary>
+    /// The add-in's settings, as last loaded from or to be saved to its registry key; these values
+    /// are the defaults for those the key lacks.
+    /// </summary>
+    public static int     m_intUpdateGPS      = 1;
+    public static string  m_strGPSComPort     = "COM3";
+    public static bool    m_boolEnableCenter  = true;
+    public static bool    m_boolEnableTrace   = true;
+    public static int     m_intUploadData     = 10;
+    public static string  m_strUploadURL      = "http://www.navhost.example/pv/where/data.asp";
+    public static double  m_dSavedLatitude    = 47.63985;
+    public static double  m_dSavedLongitude   = -122.13028;
+    public static double  m_dSavedAltitude    = 32d;
+
     [DllImport("gpsdll.dll")]
     public static extern int StartGPS(string pszComPort);
 
@@ -113,6 +128,7 @@ namespace NavPC
         Stream     s 				= w.OpenRead(strURL);
         StreamReader  sr            = new StreamReader(s);
         strResults = sr.ReadToEnd();
+        sr.Close();
       }
       catch (Exception e)
       {
@@ -122,14 +138,39 @@ namespace NavPC
 
     private static void DoRegistry(bool bSave)
     {
-      string strKEY_ADDIN              = @"\Software\Microsoft\MapPoint\AddIns\NavPC.Connect";
+      string strKEY_ADDIN              = @"Software\Microsoft\MapPoint\AddIns\NavPC.Connect";
 
       // CreateSubKey opens the key if it exists and creates it otherwise.
       RegistryKey rKey                 = Registry.CurrentUser.CreateSubKey(strKEY_ADDIN);
       
+      // The settings dialog and the reading thread both load and save the settings.
+      lock (typeof(Utils))
+      {
+        m_intUpdateGPS      = (int)    DoRegistryValue(rKey, bSave, "UpdateGPS",      m_intUpdateGPS);
+        m_strGPSComPort     = (string) DoRegistryValue(rKey, bSave, "GPSComPort",     m_strGPSComPort);
+        m_boolEnableCenter  = (bool)   DoRegistryValue(rKey, bSave, "EnableCenter",   m_boolEnableCenter);
+        m_boolEnableTrace   = (bool)   DoRegistryValue(rKey, bSave, "EnableTrace",    m_boolEnableTrace);
+        m_intUploadData     = (int)    DoRegistryValue(rKey, bSave, "UploadData",     m_intUploadData);
+        m_strUploadURL      = (string) DoRegistryValue(rKey, bSave, "UploadURL",      m_strUploadURL);
+        m_dSavedLatitude    = (double) DoRegistryValue(rKey, bSave, "SavedLatitude",  m_dSavedLatitude);
+        m_dSavedLongitude   = (double) DoRegistryValue(rKey, bSave, "SavedLongitude", m_dSavedLongitude);
+        m_dSavedAltitude    = (double) DoRegistryValue(rKey, bSave, "SavedAltitude",  m_dSavedAltitude);
+      }
+      rKey.Close();
+    }
+
+    /// <summary>
+    /// Writes oValue to the key as text, or reads it back as oValue's type, oValue being the default.
+    /// G17 writes a double with all its digits, so a saved position reads back equal.
+    /// </summary>
+    private static object DoRegistryValue(RegistryKey rKey, bool bSave, string strName, object oValue)
+    {
       if (bSave)
       {
+        rKey.SetValue(strName, string.Format(CultureInfo.InvariantCulture, "{0:G17}", oValue));
+        return oValue;
       }
+      return Convert.ChangeType(rKey.GetValue(strName, oValue), oValue.GetType(), CultureInfo.InvariantCulture);
     }
 
     public static void LoadRegistry()
