@@ -128,7 +128,6 @@ namespace NavPC
         Stream     s 				= w.OpenRead(strURL);
         StreamReader  sr            = new StreamReader(s);
         strResults = sr.ReadToEnd();
-        sr.Close();
       }
       catch (Exception e)
       {

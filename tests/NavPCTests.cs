@@ -184,9 +184,8 @@ public class NavPCTests : IDisposable
     Load();
     for (int i = 0; i < 2; i++)
     {
-      System.Threading.Tasks.Task<TcpClient> oAccept = oListener.AcceptTcpClientAsync();
-      Assert.True(oAccept.Wait(5000));
-      using (TcpClient oClient = oAccept.Result)
+      WaitFor(oListener.Pending);
+      using (TcpClient oClient = oListener.AcceptTcpClient())
       {
         Assert.StartsWith("GET /data.asp?LAT=48&LONG=11&ALT=10&BEARING=0&SPEED=0&COMMENT=NavPC ", new StreamReader(oClient.GetStream()).ReadLine());
       }
