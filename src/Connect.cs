@@ -244,6 +244,12 @@ namespace NavPC
 								// A failed upload must not end the thread, and with it the host.
 								catch (Exception e) when (!(e is ThreadInterruptedException))
 								{
+									// An interrupt during the upload arrives wrapped in a WebException and must
+									// still end the loop.
+									if(e.InnerException is ThreadInterruptedException)
+									{
+										throw e.InnerException;
+									}
 									System.Diagnostics.Trace.WriteLine("Upload failed: " + e.Message);
 								}
 							}

@@ -115,7 +115,7 @@ namespace NavPC
 
       try
       {
-        string strURL = string.Format("{0}?LAT={1}&LONG={2}&ALT={3}&BEARING={4}&SPEED={5}&COMMENT={6}",
+        string strURL = string.Format(CultureInfo.InvariantCulture, "{0}?LAT={1}&LONG={2}&ALT={3}&BEARING={4}&SPEED={5}&COMMENT={6}",
                           strUploadURL,
                           oGPSPosition.dLatitude,
                           oGPSPosition.dLongitude,
@@ -124,9 +124,9 @@ namespace NavPC
                           oGPSPosition.dSpeed,
                           HttpUtility.UrlEncode(strComment));                                          
           
-        WebClient  w 				= new WebClient();
-        Stream     s 				= w.OpenRead(strURL);
-        StreamReader  sr            = new StreamReader(s);
+        using (WebClient  w 				= new WebClient())
+        using (Stream     s 				= w.OpenRead(strURL))
+        using (StreamReader  sr            = new StreamReader(s))
         strResults = sr.ReadToEnd();
       }
       catch (Exception e)

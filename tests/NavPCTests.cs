@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -31,6 +32,7 @@ public class NavPCTests : IDisposable
   public void Dispose()
   {
     Unload();
+    CultureInfo.DefaultThreadCurrentCulture = null;
     Directory.Delete(m_strPorts, true);
   }
 
@@ -180,17 +182,31 @@ public class NavPCTests : IDisposable
     oListener.Start();
     Utils.m_strUploadURL = "http://127.0.0.1:" + ((IPEndPoint) oListener.LocalEndpoint).Port + "/data.asp";
     Save(true, false, 1);
-    Send("4800.000");
+    Send("4830.000");
+    // A decimal comma in the reading thread's culture must not reach the query.
+    CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
     Load();
-    for (int i = 0; i < 2; i++)
+    try
     {
-      WaitFor(oListener.Pending);
-      using (TcpClient oClient = oListener.AcceptTcpClient())
+      for (int i = 0; i < 2; i++)
       {
-        Assert.StartsWith("GET /data.asp?LAT=48&LONG=11&ALT=10&BEARING=0&SPEED=0&COMMENT=NavPC ", new StreamReader(oClient.GetStream()).ReadLine());
+        WaitFor(oListener.Pending);
+        using (TcpClient oClient = oListener.AcceptTcpClient())
+        {
+          Assert.StartsWith("GET /data.asp?LAT=48.5&LONG=11&ALT=10&BEARING=0&SPEED=0&COMMENT=NavPC ", new StreamReader(oClient.GetStream()).ReadLine(), StringComparison.Ordinal);
+        }
       }
+      // An upload still waiting for its answer must not keep Unload waiting.
+      WaitFor(oListener.Pending);
+      Thread oUnload = new Thread(Unload);
+      oUnload.Start();
+      Assert.True(oUnload.Join(5000));
     }
-    oListener.Stop();
+    finally
+    {
+      oListener.Stop();
+    }
+    Load();
     Send("4900.000");
     WaitFor(() => PinLatitude() == 49);
     Assert.Throws<WebException>(() => Utils.UploadGPSData(Utils.m_strUploadURL, new Utils.GPSPosition(), ""));
