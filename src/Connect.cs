@@ -266,12 +266,12 @@ namespace NavPC
 					{
 						int intSleepTime = m_intUpdateGPS * 1000;
 						long ticksEnd = System.DateTime.Now.Ticks;
-						long ticksDuration = (ticksEnd - ticksStart) / TimeSpan.TicksPerMillisecond;
+						long msDuration = (ticksEnd - ticksStart) / TimeSpan.TicksPerMillisecond;
 						// Subtracting the time spent in this pass keeps passes close to
 						// m_intUpdateGPS seconds apart; e.g. 1000 ms interval minus 350 ms of work
 						// sleeps 650 ms, and work longer than the interval sleeps 0 rather than a
 						// negative value.
-						intSleepTime = (int) Math.Max(intSleepTime - ticksDuration, 0);
+						intSleepTime = (int) Math.Max(intSleepTime - msDuration, 0);
 						Thread.Sleep(intSleepTime);
 					}
 				}
