@@ -296,8 +296,6 @@ namespace NavPC
 			Location oCurrentLocation	= null;
 			Map oMap					= null;
 
-			Shape oPathShape			= null;
-
 			oMap = m_oApplication.ActiveMap;
 			if(oMap!=null)
 			{
@@ -323,7 +321,7 @@ namespace NavPC
 						m_oGPSIcon.Location = oCurrentLocation;
 						if(m_boolEnableTrace)
 						{
-							oPathShape = oMap.Shapes.AddLine(oPreviousLocation, oCurrentLocation);
+							oMap.Shapes.AddLine(oPreviousLocation, oCurrentLocation);
 						}
 						oMap.Saved = bEdited;
 					}

@@ -111,8 +111,6 @@ namespace NavPC
 
     public static void UploadGPSData(string strUploadURL, GPSPosition oGPSPosition, string strComment)
     {
-      string strResults = null;
-
       try
       {
         string strURL = string.Format(CultureInfo.InvariantCulture, "{0}?LAT={1}&LONG={2}&ALT={3}&BEARING={4}&SPEED={5}&COMMENT={6}",
@@ -127,7 +125,7 @@ namespace NavPC
         using (WebClient  w 				= new WebClient())
         using (Stream     s 				= w.OpenRead(strURL))
         using (StreamReader  sr            = new StreamReader(s))
-        strResults = sr.ReadToEnd();
+        sr.ReadToEnd();
       }
       catch (Exception e)
       {
